@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 dir=$(mktemp -d)
 socat pty,raw,echo=0,link="$dir/rcv" pty,raw,echo=0,link="$dir/ht" &
 socat_pid=$!
-trap 'kill $socat_pid $ht_pid 2>/dev/null; rm -rf "$dir"; true' EXIT
+trap 'kill $socat_pid $ht_pid 2>/dev/null || true; rm -rf "$dir"' EXIT
 while [ ! -e "$dir/rcv" ] || [ ! -e "$dir/ht" ]; do sleep 0.1; done
 mono bin/HandyTerminal.exe "$dir/ht" stubs/sample/SAMPLE.FLD stubs/sample/SAMPLE.DAT &
 ht_pid=$!
