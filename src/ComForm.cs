@@ -382,8 +382,8 @@ namespace BhtYmRcv {
 							if (rxn > 0) {
 								iRxN = 0;						// データ格納位置を先頭に
 
-								// 先頭の制御コードを探す
-								for (int w1 = 0; w1 < rxn; w1 += 1) {
+								// 先頭の制御コードを探す（rxn は w1 以降の残りのデータ数）
+								for (int w1 = 0; rxn > 0; w1 += 1) {
 
 									if (Array.IndexOf<byte>(CmdDef, RxBuf[w1], 0, 7) >= 0) {
 
@@ -436,6 +436,7 @@ namespace BhtYmRcv {
 					case 6:											// ACK
 					case 21:										// NAK
 					case 24:										// CAN
+					case 176:										// 終了通知（EOT と同じ扱い）
 						break;
 
 					default:											// 通信エラー
@@ -474,10 +475,13 @@ namespace BhtYmRcv {
 
 			ArEvent.Set();										// 自動リセットイベントをシグナル
 
-			MessageBox.Show("通信処理エラー", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			// プールスレッドから呼ばれるので、表示とクローズは UI スレッドで
+			this.BeginInvoke((MethodInvoker)delegate {
+				MessageBox.Show("通信処理エラー", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-			CloseFlg = true;
-			this.Close();
+				CloseFlg = true;
+				this.Close();
+			});
 		}
 
 		// SOHによるブロックチェック[128]
@@ -635,8 +639,10 @@ namespace BhtYmRcv {
 						wkcheck = wkcheck + 5;
 						wkC1 = wkstr.IndexOf("\r\n", wkcheck);
 						if (wkcheck >= 0 && wkC1 >= 0) {
-							// ファイルサイズ
-							ChkFileSize = Convert.ToInt32(wkstr.Substring(wkcheck, wkC1 - wkcheck));
+							// ファイルサイズ（数値でなければエラー）
+							if (!int.TryParse(wkstr.Substring(wkcheck, wkC1 - wkcheck), out ChkFileSize)) {
+								return 12;
+							}
 							if (ChkFileSize < 1) {
 								return 12;
 							}
@@ -648,11 +654,13 @@ namespace BhtYmRcv {
 							} else {
 								wkcheck = wkcheck + 8;
 							}
-							if (wkcheck >= 0) {
+							if (wkcheck >= 7) {							// キーワード有り（無ければ -1 + 7）
 								wkC1 = wkstr.IndexOf("\r\n", wkcheck);
 								if (wkC1 >= 0) {
-									// レコード数
-									Records = Convert.ToInt32(wkstr.Substring(wkcheck, wkC1 - wkcheck));
+									// レコード数（数値でなければエラー）
+									if (!int.TryParse(wkstr.Substring(wkcheck, wkC1 - wkcheck), out Records)) {
+										return 13;
+									}
 									if (Records < 1) {
 										return 13;
 									}
@@ -664,7 +672,7 @@ namespace BhtYmRcv {
 									} else {
 										wkcheck = wkcheck + 7;
 									}
-									if (wkcheck >= 0) {
+									if (wkcheck >= 6) {					// キーワード有り（無ければ -1 + 6）
 										wkC1 = wkstr.IndexOf("\r\n", wkcheck);
 										if (wkC1 >= 0) {
 											// 個別桁数 取り込み
@@ -681,7 +689,9 @@ namespace BhtYmRcv {
 
 											RecLen = 0;						// １レコードの累計桁数
 											for (int i = 0; i <= FldCount - 1; i += 1) {
-												Field[i] = Convert.ToInt32(wkFld[i]);
+												if (!int.TryParse(wkFld[i], out Field[i])) {
+													return 15;				// 桁数が数値でない（空白の重なりを含む）
+												}
 												RecLen = Field[i] + RecLen;		// 累計桁数
 											}
 
@@ -880,9 +890,11 @@ namespace BhtYmRcv {
 
 			exitflg = false;
 
-			// 進捗表示を初期化
-			progressBar1.Value = 0;							// 表示パラメータの初期化
-			通信状況LB.Text = "受信待ち";
+			// 進捗表示を初期化（画面の更新は UI スレッドで）
+			this.BeginInvoke((MethodInvoker)delegate {
+				progressBar1.Value = 0;						// 表示パラメータの初期化
+				通信状況LB.Text = "受信待ち";
+			});
 
 			while (true) {									// 無限ループ
 
@@ -947,9 +959,11 @@ namespace BhtYmRcv {
 
 									case 1:												// ファイル名（拡張子含む）及びサイズ正常なら
 										// 進捗パラメータ
-										progressBar1.Value = 0;							// 表示パラメータの初期化
-										通信状況LB.Text = "受信ﾌｧｲﾙ" + RcvFName;			// ダウンロードファイル名表示
-										progressBar1.Maximum = FileSize;					// ファイルサイズ取り込み
+										this.BeginInvoke((MethodInvoker)delegate {
+											progressBar1.Value = 0;						// 表示パラメータの初期化
+											通信状況LB.Text = "受信ﾌｧｲﾙ" + RcvFName;		// ダウンロードファイル名表示
+											progressBar1.Maximum = FileSize;				// ファイルサイズ取り込み
+										});
 
 										// 受信データ数初期化
 										Blk = 1;											// ブロック1から始める
@@ -969,7 +983,7 @@ namespace BhtYmRcv {
 									case 2:													// 受信ファイル無し
 										SendByte(6);										// ACK
 
-										通信状況LB.Text = "受信待ち";						// 表示
+										this.BeginInvoke((MethodInvoker)delegate { 通信状況LB.Text = "受信待ち"; });	// 表示
 										break;
 								}
 							}
@@ -1081,7 +1095,7 @@ namespace BhtYmRcv {
 
 										iWaitTimeOut = 1000;
 										count = 0;
-										progressBar1.Value = 0;				// 表示パラメータの初期化
+										this.BeginInvoke((MethodInvoker)delegate { progressBar1.Value = 0; });	// 表示パラメータの初期化
 										state = YmStat.S04;
 
 										break;
@@ -1144,9 +1158,11 @@ namespace BhtYmRcv {
 
 									case 1:														// ファイル名（拡張子含む）及びサイズ正常なら
 										// 進捗パラメータ
-										progressBar1.Value = 0;									// 表示パラメータの初期化
-										通信状況LB.Text = "受信ﾌｧｲﾙ" + RcvFName;					// ダウンロードファイル名表示
-										progressBar1.Maximum = FileSize;							// ファイルサイズ取り込み
+										this.BeginInvoke((MethodInvoker)delegate {
+											progressBar1.Value = 0;								// 表示パラメータの初期化
+											通信状況LB.Text = "受信ﾌｧｲﾙ" + RcvFName;				// ダウンロードファイル名表示
+											progressBar1.Maximum = FileSize;						// ファイルサイズ取り込み
+										});
 
 										// 受信データ数初期化
 										Blk = 1;													// ブロック1から始める
@@ -1166,7 +1182,7 @@ namespace BhtYmRcv {
 									case 2:															// 受信ファイル無し
 										SendByte(6);												// ACK
 
-										通信状況LB.Text = "受信待ち";								//　表示
+										this.BeginInvoke((MethodInvoker)delegate { 通信状況LB.Text = "受信待ち"; });	//　表示
 										break;
 								}
 							}
@@ -1226,11 +1242,11 @@ namespace BhtYmRcv {
 									DatLength = wk;
 
 									SaveToTable();							// テーブルにデータ保存
-									progressBar1.Value = FileSize;				// 表示パラメータの更新（最終）
+									this.BeginInvoke((MethodInvoker)delegate { progressBar1.Value = FileSize; });	// 表示パラメータの更新（最終）
 									state = YmStat.S06;							// 終了待ち
 								} else {
 									SaveToTable();							// テーブルにデータ保存
-									progressBar1.Value = RcvLength;				// 表示パラメータの更新（途中状況）
+									this.BeginInvoke((MethodInvoker)delegate { progressBar1.Value = RcvLength; });	// 表示パラメータの更新（途中状況）
 								}
 
 
@@ -1308,7 +1324,7 @@ namespace BhtYmRcv {
 
 									SendByte(6);								// ACK 終端受信通知
 
-									通信状況LB.Text = "受信完了";				// 終了表示
+									this.BeginInvoke((MethodInvoker)delegate { 通信状況LB.Text = "受信完了"; });	// 終了表示
 
 									EndThread();
 
@@ -1359,6 +1375,8 @@ namespace BhtYmRcv {
 
 						case YmStat.S02:							// フィールド情報データ受信
 						case YmStat.S03:							// DA ブロック0待ち
+						case YmStat.S05:							// レコードデータ受信
+						case YmStat.S06:							// ファイル終端通知受信待ち
 
 							SendByte(24);						// CAN 中断要請
 							Err = 2;								// エラー通報
@@ -1369,8 +1387,12 @@ namespace BhtYmRcv {
 					}
 				}
 
-				// データ消化状態にリセット
-				ArEvent.Reset();
+				// データ消化状態にリセット（未処理の受信データが残っていればシグナルのまま）
+				lock (RcvBufQue) {								// ロックオブジェクト
+					if (RcvBufQue.Count == 0) {
+						ArEvent.Reset();
+					}
+				}
 
 				// 終了フラグがON
 				if (exitflg) {
@@ -1420,7 +1442,8 @@ namespace BhtYmRcv {
 
 				// 第１引数...「表示するメッセージ」 
 				// 第２引数...「表示するタイトル」 
-				MessageBox.Show(str, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				// （UI スレッドで表示し、閉じられるまで待つ）
+				this.Invoke((MethodInvoker)delegate { MessageBox.Show(str, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); });
 
 			} else if (CloseFlg) {										// キャンセルによる終了
 
@@ -1441,7 +1464,7 @@ namespace BhtYmRcv {
 
 				CloseFlg = true;
 
-				Close();
+				this.BeginInvoke(new MethodInvoker(this.Close));	// UI スレッドで閉じる
 			}
 		}
 		///

@@ -70,12 +70,12 @@ namespace BhtYmRcv.Tests {
 			Assert.AreEqual(0, table.Rows.Count);
 		}
 
-		[Test]
-		public void フィールド情報の誤りはエラー表示してCANを送る() {
-			// サイズ 73 はレコード数 3 で割り切れない
+		[TestCase(73, "6 12 4")]		// サイズ 73 はレコード数 3 で割り切れない
+		[TestCase(66, "6  12 4")]		// 桁数の間の空白が二つ（数値でない桁数）
+		public void フィールド情報の誤りはエラー表示してCANを送る(int size, string widths) {
 			DataTable table = new DataTable();
 			using (Line line = new Line()) {
-				line.Send("000001abc", 73, 3, "6 12 4");
+				line.Send("000001abc", size, 3, widths);
 				CollectionAssert.AreEqual(new[] { "フィールド情報エラー！！" }, RunForm(line.Port, table, false));
 				Assert.AreNotEqual(0, line.TerminalExit());
 				StringAssert.Contains("CAN", line.TerminalError);
@@ -93,11 +93,12 @@ namespace BhtYmRcv.Tests {
 		}
 
 		// ComForm を STA スレッドで Application.Run し、出たメッセージボックスの文字列を集めて閉じる。
-		// 60 秒で閉じなければ閉じさせて失敗にする
+		// 別スレッドからのコントロール操作は例外にする。60 秒で閉じなければ閉じさせて失敗にする
 		static List<string> RunForm(string port, DataTable table, bool cancel) {
 			List<string> boxes = new List<string>();
 			List<Form> seen = new List<Form>();
 			ComForm form = null;
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Thread ui = new Thread(delegate () {
 				form = new ComForm(port, 115200, table);
 				if (cancel) {
