@@ -6,7 +6,6 @@ using System.Threading;
 using System.IO;
 using System.IO.Ports;
 using System.Data;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace BhtYmRcv {
@@ -343,7 +342,6 @@ namespace BhtYmRcv {
 			CRC16H = (byte)(crc >> 8);
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool SendByte(byte c) {				// 送信関数
 
 			bool flg = true;
@@ -486,7 +484,6 @@ namespace BhtYmRcv {
 
 		// SOHによるブロックチェック[128]
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool ChkSohBlk() {
 			byte[] wkRcv;							// 処理簡略化のため定義
 
@@ -519,7 +516,6 @@ namespace BhtYmRcv {
 
 		// STXによるブロックチェック[１K]
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool ChkStxBlk() {
 			byte[] wkRcv;							// 処理簡略化のため定義
 
