@@ -258,10 +258,8 @@ namespace BhtYmRcv {
 
 			} else {												// オープン成功なら
 
-				int itmp = 通信ﾎﾟｰﾄ.BaudRate;
-
 				this.Text = 通信ﾎﾟｰﾄ.PortName + "  "
-				+ itmp.ToString() + "bps";					// 通信ポートと速度表示
+				+ 通信ﾎﾟｰﾄ.BaudRate.ToString() + "bps";		// 通信ポートと速度表示
 
 				tRcvDat.Start();								// スレッド起動
 			}
@@ -387,8 +385,7 @@ namespace BhtYmRcv {
 
 										//  forward seek
 										if (w1 > 0) {
-											byte[] wbuf = RxBuf;	// 見易さ優先で表記
-											Array.Copy(wbuf, w1, wbuf, 0, rxn);
+											Array.Copy(RxBuf, w1, RxBuf, 0, rxn);
 										}
 										break;
 									}
@@ -489,7 +486,7 @@ namespace BhtYmRcv {
 
 			wkRcv = RcvBuf;							// 処理簡略化のため
 
-			if (wkRcv[0] != (byte)1) {				// SOHではない	
+			if (wkRcv[0] != 1) {					// SOHではない	
 				return false;
 			}
 
@@ -507,8 +504,6 @@ namespace BhtYmRcv {
 
 			GetYmCRC16(wkRcv, 3, 128);				// ＣＲＣ計算
 
-			wkRcv = RcvBuf;							// 処理簡略化のため
-
 			if (wkRcv[131] == CRC16H && wkRcv[132] == CRC16L) { return true; }
 
 			return false;
@@ -521,7 +516,7 @@ namespace BhtYmRcv {
 
 			wkRcv = RcvBuf;							// 処理簡略化のため
 
-			if (wkRcv[0] != (byte)2) {				// STXではない	
+			if (wkRcv[0] != 2) {					// STXではない	
 				return false;
 			}
 
@@ -539,8 +534,6 @@ namespace BhtYmRcv {
 
 			GetYmCRC16(wkRcv, 3, 1024);				// ＣＲＣ計算
 
-			wkRcv = RcvBuf;							// 処理簡略化のため
-
 			if (wkRcv[1027] == CRC16H && wkRcv[1028] == CRC16L) { return true; }
 
 			return false;
@@ -550,7 +543,6 @@ namespace BhtYmRcv {
 
 		// Subroutine
 		private int ChkFdHeader() {
-			int p;										// ポインタ
 			int count;									// ワーク
 			int count1;									// ファイルサイズ位置
 			int count2;									// ファイルサイズ終端位置
@@ -561,7 +553,7 @@ namespace BhtYmRcv {
 
 			wkRcv = RcvBuf;								// 転送先（入力側）
 
-			if (wkRcv[3] == (byte)0) {					// ファイル名の長さが０なら（受信ファイル無し）
+			if (wkRcv[3] == 0) {						// ファイル名の長さが０なら（受信ファイル無し）
 
 				return 2;								// ファイル名の長さが０
 			}
@@ -570,7 +562,7 @@ namespace BhtYmRcv {
 
 			// 受信ファイル名取り込み
 
-			count = Array.IndexOf<byte>(wkRcv, (byte)(0), 3, 13);	// ファイル名の終端位置確認
+			count = Array.IndexOf<byte>(wkRcv, 0, 3, 13);			// ファイル名の終端位置確認
 			if (count <= 3) {
 				return 0;
 			}
@@ -586,7 +578,7 @@ namespace BhtYmRcv {
 			// 受信ファイルサイズ取り込み
 
 			count1 = count + 1;
-			count2 = Array.IndexOf<byte>(RcvBuf, (byte)0, count1, 10);
+			count2 = Array.IndexOf<byte>(RcvBuf, 0, count1, 10);
 			if (count2 <= count) {
 				return 0;
 			}
@@ -600,9 +592,7 @@ namespace BhtYmRcv {
 				FileSize = 0;
 				return 0;
 			}
-			p = FileSize;
-
-			if (p <= 30 || p >= 128) {
+			if (FileSize <= 30 || FileSize >= 128) {
 				return 0;
 			}
 
@@ -614,7 +604,6 @@ namespace BhtYmRcv {
 
 			int wkcheck;									// ワーク
 			int wkC1;										// ワーク
-			int wkC2;										// ワーク
 			string[] wkFld;									// ワーク
 			string fn;										// ワーク
 
@@ -692,18 +681,13 @@ namespace BhtYmRcv {
 											}
 
 											// データ整合性チェック（レコード）
-											wkC2 = ChkFileSize;
-											wkcheck = Records;
-
-											if (wkC2 % wkcheck != 0) {
+											if (ChkFileSize % Records != 0) {
 												return 16;
 											}
-											wkC1 = wkC2 / wkcheck;
-											RecSize = wkC1;
+											RecSize = ChkFileSize / Records;
 
 											// データ長チェック（次のレコードとの境目はＸＸ０Ｄ０ＡＯＯ）
-											wkC2 = RecLen;
-											if (wkC1 >= wkC2 && wkC1 <= (wkC2 + 2)) {
+											if (RecSize >= RecLen && RecSize <= RecLen + 2) {
 
 												// 各フィールド名を列としてテーブルに追加
 												for (int i = 0; i <= FldCount - 1; i += 1) {
@@ -713,8 +697,7 @@ namespace BhtYmRcv {
 													}
 
 													strb.Append("F");
-													wkcheck = i + 1;						// フィールド番号
-													strb.Append(wkcheck);					// フィールド番号
+													strb.Append(i + 1);						// フィールド番号
 													strb.Append(" ( ");
 													strb.Append(Field[i]);					// フィールド
 													strb.Append("桁 )");
@@ -756,7 +739,7 @@ namespace BhtYmRcv {
 
 			wkRcv = RcvBuf;									// 転送先（入力側）
 
-			if (wkRcv[3] == (byte)0) {						// ファイル名の長さが０なら（受信ファイル無し）
+			if (wkRcv[3] == 0) {						// ファイル名の長さが０なら（受信ファイル無し）
 
 				return 2;									// ファイル名の長さが０
 			}
@@ -766,7 +749,7 @@ namespace BhtYmRcv {
 
 			// 受信ファイル名取り込み
 
-			count = Array.IndexOf<byte>(wkRcv, (byte)(0), 3, 13);	// ファイル名の終端位置確認
+			count = Array.IndexOf<byte>(wkRcv, 0, 3, 13);			// ファイル名の終端位置確認
 
 			if (count <= 3) {								// ファイル名は取り込めず
 				return 0;
@@ -793,7 +776,7 @@ namespace BhtYmRcv {
 			// 受信ファイルサイズ取り込み
 
 			count1 = count + 1;
-			count2 = Array.IndexOf<byte>(RcvBuf, (byte)0, count1, 10);
+			count2 = Array.IndexOf<byte>(RcvBuf, 0, count1, 10);
 			if (count2 <= count) {
 				return 0;
 			}
@@ -815,10 +798,8 @@ namespace BhtYmRcv {
 		// テーブルへのデータ書き込み
 		private void SaveToTable() {
 			int cc;											// [for]作動インデックス
-			int b4;											// レコード数
 			int pos;										// [for]作動インデックス
 			DataRow row;
-			int[] i2;
 
 			Array.Copy(RcvBuf, 3, DatBuf, Eop, DatLength);		// DatBuf[] ← RcvBuf[]
 			Eop = Eop + DatLength;								// データ蓄積位置更新
@@ -838,14 +819,12 @@ namespace BhtYmRcv {
 
 						row[cc] = System.Text.Encoding.GetEncoding("shift-jis").GetString(DatBuf, pos, Field[cc]);
 
-						i2 = Field;									// 文字の取り込み位置
-						pos = i2[cc] + pos;
+						pos = Field[cc] + pos;						// 文字の取り込み位置
 					}
 
 					DTable.Rows.Add(row);						// （1行分の）データ行をテーブルに登録
 
-					b4 = RecSize;									// 入力バッファの余剰データを先頭に戻す
-					Array.Copy(DatBuf, b4, DatBuf, 0, Eop - b4);
+					Array.Copy(DatBuf, RecSize, DatBuf, 0, Eop - RecSize);	// 入力バッファの余剰データを先頭に戻す
 					Eop = Eop - RecSize;						// 余剰データ数
 
 				} while (Eop >= RecSize);						// 余剰データでレコードが構成できれば繰り返し
@@ -1051,22 +1030,17 @@ namespace BhtYmRcv {
 
 							// データ抽出
 
-							int wpos = RcvLength + DatLength;
-							int wlen = FileSize;
-
-							if (wpos >= wlen)									// データ総量を（超えならば）受信終了
+							if (RcvLength + DatLength >= FileSize)				// データ総量を（超えならば）受信終了
 							{
-								int datalen = wlen - RcvLength;					// 終端ブロックの有効データ
-								DatLength = datalen;
+								DatLength = FileSize - RcvLength;				// 終端ブロックの有効データ
 
-								Array.Copy(RcvBuf, 3, DatBuf, Eop, datalen);
+								Array.Copy(RcvBuf, 3, DatBuf, Eop, DatLength);
 
 								state = YmStat.S03;
 							} else {
 								Array.Copy(RcvBuf, 3, DatBuf, Eop, DatLength);			// DatBuf[] ← RcvBuf[]
-								int wk = DatLength;
-								Eop = Eop + wk;								// 次のバッファ格納位置
-								RcvLength = RcvLength + wk;						// 受信データ数更新
+								Eop = Eop + DatLength;						// 次のバッファ格納位置
+								RcvLength = RcvLength + DatLength;				// 受信データ数更新
 							}
 							break;
 						#endregion
@@ -1081,9 +1055,8 @@ namespace BhtYmRcv {
 								case 176:
 
 									// FLD情報取り配列に格納
-									int w4 = GetFldInfo();
-									Err = w4;
-									if (w4 == 0) {
+									Err = GetFldInfo();
+									if (Err == 0) {
 										SendByte(6);						// ACK
 
 										Thread.Sleep(100);
@@ -1229,13 +1202,9 @@ namespace BhtYmRcv {
 
 							if (wflg) {
 
-								wpos = RcvLength + DatLength;
-								wlen = FileSize;
-
-								if (wpos >= wlen)							// データ総量を（超えならば）受信終了
+								if (RcvLength + DatLength >= FileSize)			// データ総量を（超えならば）受信終了
 								{
-									int wk = wlen - RcvLength;				// 終端ブロックの有効データ
-									DatLength = wk;
+									DatLength = FileSize - RcvLength;			// 終端ブロックの有効データ
 
 									SaveToTable();							// テーブルにデータ保存
 									this.BeginInvoke((MethodInvoker)delegate { progressBar1.Value = FileSize; });	// 表示パラメータの更新（最終）
@@ -1313,9 +1282,9 @@ namespace BhtYmRcv {
 						#region S07
 						case YmStat.S07:							// 通信終了待ち
 
-							if ((TmpRcvBuf[0] == 1) && (TmpRcvBuf[1] == (byte)0x00) && (TmpRcvBuf[2] == (byte)0xFF)) {
+							if ((TmpRcvBuf[0] == 1) && (TmpRcvBuf[1] == 0x00) && (TmpRcvBuf[2] == 0xFF)) {
 								// 正常終了
-								if (TmpRcvBuf[3] == (byte)0x00 && TmpRcvBuf[131] == (byte)0x00 && TmpRcvBuf[132] == (byte)0x00) {
+								if (TmpRcvBuf[3] == 0x00 && TmpRcvBuf[131] == 0x00 && TmpRcvBuf[132] == 0x00) {
 									// ブロック0
 
 									SendByte(6);								// ACK 終端受信通知
