@@ -307,20 +307,20 @@ namespace BhtYmRcv {
 		//////////////////////
 		/// Communication Thread
 		private void GetYmCRC16T() {
-			ushort w1;							// 計算用ワーク変数
-			ushort w2;
+			ushort crc;							// 計算用ワーク変数
+			ushort index;
 
-			for (w2 = 0; w2 < 256; w2 += 1) {
+			for (index = 0; index < 256; index += 1) {
 
-				w1 = (ushort)((w2 << 8) & 0xFF00);
-				for (int w3 = 0; w3 < 8; w3 += 1) {
-					if ((w1 & 0x8000) == 0x8000) {
-						w1 = (ushort)((w1 << 1) ^ 0x1021);
+				crc = (ushort)((index << 8) & 0xFF00);
+				for (int bit = 0; bit < 8; bit += 1) {
+					if ((crc & 0x8000) == 0x8000) {
+						crc = (ushort)((crc << 1) ^ 0x1021);
 					} else {
-						w1 = (ushort)(w1 << 1);
+						crc = (ushort)(crc << 1);
 					}
 				}
-				crctable[w2] = w1;
+				crctable[index] = crc;
 			}
 		}
 
@@ -378,14 +378,14 @@ namespace BhtYmRcv {
 							if (rxn > 0) {
 								iRxN = 0;						// データ格納位置を先頭に
 
-								// 先頭の制御コードを探す（rxn は w1 以降の残りのデータ数）
-								for (int w1 = 0; rxn > 0; w1 += 1) {
+								// 先頭の制御コードを探す（rxn は top 以降の残りのデータ数）
+								for (int top = 0; rxn > 0; top += 1) {
 
-									if (Array.IndexOf<byte>(CmdDef, RxBuf[w1], 0, 7) >= 0) {
+									if (Array.IndexOf<byte>(CmdDef, RxBuf[top], 0, 7) >= 0) {
 
 										//  forward seek
-										if (w1 > 0) {
-											Array.Copy(RxBuf, w1, RxBuf, 0, rxn);
+										if (top > 0) {
+											Array.Copy(RxBuf, top, RxBuf, 0, rxn);
 										}
 										break;
 									}
@@ -547,7 +547,7 @@ namespace BhtYmRcv {
 			int count1;									// ファイルサイズ位置
 			int count2;									// ファイルサイズ終端位置
 			string fn;									// ファイル名分割用
-			string wkFld;								// ファイル名分割用
+			string wkSize;								// ファイルサイズ文字列
 
 			byte[] wkRcv;								// データ処理簡略化のために定義
 
@@ -583,9 +583,9 @@ namespace BhtYmRcv {
 				return 0;
 			}
 
-			wkFld = System.Text.Encoding.UTF8.GetString(RcvBuf, count1, count2 - count1);
+			wkSize = System.Text.Encoding.UTF8.GetString(RcvBuf, count1, count2 - count1);
 			try {
-				FileSize = Convert.ToInt32(wkFld);
+				FileSize = Convert.ToInt32(wkSize);
 			}
 
 			catch (Exception) {											// ハードエラー
@@ -605,7 +605,7 @@ namespace BhtYmRcv {
 			int wkcheck;									// ワーク
 			int wkC1;										// ワーク
 			string[] wkFld;									// ワーク
-			string fn;										// ワーク
+			string fieldLine;								// フィールド桁数の行
 
 			// DatBuf[] → String
 			string wkstr = System.Text.Encoding.UTF8.GetString(DatBuf, 0, FileSize);
@@ -661,8 +661,8 @@ namespace BhtYmRcv {
 										wkC1 = wkstr.IndexOf("\r\n", wkcheck);
 										if (wkC1 >= 0) {
 											// 個別桁数 取り込み
-											fn = wkstr.Substring(wkcheck, wkC1 - wkcheck);
-											wkFld = fn.Split(new char[] { ' ' });
+											fieldLine = wkstr.Substring(wkcheck, wkC1 - wkcheck);
+											wkFld = fieldLine.Split(new char[] { ' ' });
 
 											// フィールド数
 											FldCount = wkFld.Length;
@@ -731,11 +731,11 @@ namespace BhtYmRcv {
 			int count2;										// ファイルサイズ終端位置
 
 			string fn;										// ファイル名分解用
-			string wkFd;									// ファイル名分解用
+			string wkSize;									// ファイルサイズ文字列
 			string wkExt;									// 拡張子
 			byte[] wkRcv;									// データ処理簡略化のために定義
 
-			string[] kk = { ".PD3", ".PD4", ".FN3", ".FN4" };
+			string[] softExts = { ".PD3", ".PD4", ".FN3", ".FN4" };
 
 			wkRcv = RcvBuf;									// 転送先（入力側）
 
@@ -766,7 +766,7 @@ namespace BhtYmRcv {
 			// 拡張子
 			wkExt = System.IO.Path.GetExtension(RcvFName);
 
-			if (wkExt.Equals(kk[0]) || wkExt.Equals(kk[1]) || wkExt.Equals(kk[2]) || wkExt.Equals(kk[3])) {
+			if (wkExt.Equals(softExts[0]) || wkExt.Equals(softExts[1]) || wkExt.Equals(softExts[2]) || wkExt.Equals(softExts[3])) {
 
 				// 拡張子名が'.PD3/.PD4/.FN3/.FN4'
 				Err = 4;									// ソフト名
@@ -780,9 +780,9 @@ namespace BhtYmRcv {
 			if (count2 <= count) {
 				return 0;
 			}
-			wkFd = System.Text.Encoding.UTF8.GetString(RcvBuf, count1, count2 - count1);
+			wkSize = System.Text.Encoding.UTF8.GetString(RcvBuf, count1, count2 - count1);
 			try {
-				FileSize = Convert.ToInt32(wkFd);
+				FileSize = Convert.ToInt32(wkSize);
 			} catch (Exception) {									// ハードエラー
 				FileSize = 0;
 				return 0;
